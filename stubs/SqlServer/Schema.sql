@@ -1,0 +1,15 @@
+-- The two tables of the document-capture database, with only the columns that the service's queries use.
+CREATE TABLE IF NOT EXISTS PVCAP_BATCH_1 (
+    BATCHID INTEGER PRIMARY KEY,
+    JOBID INTEGER,
+    STEPID INTEGER,
+    STATUS INTEGER,
+    STEPSTART TEXT,
+    LASTUPDATE TEXT,
+    ISDELETED INTEGER DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS PVCAP_JOBSTEP_1 (
+    STEPID INTEGER PRIMARY KEY,
+    JOBID INTEGER,
+    NAME TEXT
+);
