@@ -13,8 +13,8 @@ namespace DrariVan
     class Queries
     {
         /// <summary>
-        /// Returns false only when STATUS reads exactly "1", and true for any other value. A
-        /// missing batch row makes ExecuteScalar return null, and the ToString call then throws.
+        /// Returns false only when STATUS reads exactly "1", and true for any other value, also
+        /// when the batch row is missing.
         /// </summary>
         internal static bool IsBatchOwned(int batchId)
         {
@@ -28,7 +28,7 @@ namespace DrariVan
                     using (SqlCommand command = new SqlCommand(sql, connection))
                     {
                         command.Parameters.Add(new SqlParameter { ParameterName = "@BatchId", SqlDbType = System.Data.SqlDbType.Int }).Value = batchId;
-                        string status = command.ExecuteScalar().ToString();
+                        string status = Convert.ToString(command.ExecuteScalar());
                         if (status == "1") // Batch is being modified
                             return false;
                         else

@@ -110,10 +110,10 @@ namespace DrariVan.Tests
         }
 
         [Fact]
-        public void OwnedUnknownStepAndOtherWeekdayBatchesAreLeftAlone()
+        public void MissingOwnedUnknownStepAndOtherWeekdayBatchesAreLeftAlone()
         {
             string otherDays = "0123456".Replace(Today, "");
-            StartStandIn(NewBatch(2, "AUTOCREATE", Today), NewBatch(3, "NO SUCH STEP", Today), NewBatch(4, "AUTOCREATE", otherDays));
+            StartStandIn(NewBatch(9, "AUTOCREATE", Today), NewBatch(2, "AUTOCREATE", Today), NewBatch(3, "NO SUCH STEP", Today), NewBatch(4, "AUTOCREATE", otherDays));
             AddBatch(2, 2);
             AddBatch(3, 1);
             AddBatch(4, 1);
@@ -125,6 +125,7 @@ namespace DrariVan.Tests
                 Assert.Equal(CaptureStep, StepOf(batchId));
                 Assert.Equal(Passed, SavedTimer(batchId).Start);
             }
+            Assert.Equal(Passed, SavedTimer(9).Start);
         }
 
         [Fact]
