@@ -63,8 +63,7 @@ namespace DrariVan
         {
             Log.Debug("Main timer tick: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
-            // Drops monitors that report IsDone. A monitor that gave up after retries never sets
-            // IsDone, so it stays in the list.
+            // Drops monitors that report IsDone, including those that gave up after retries.
             _changeMonitorList.RemoveAll(elem => elem.IsDone);
             Log.Debug("Currently" + (_changeMonitorList.Count > 1 ? " there are " + _changeMonitorList.Count + " change monitors active." : _changeMonitorList.Count == 0 ? " there are no active change monitors." : " there is 1 active change monitor."));
 
@@ -134,12 +133,11 @@ namespace DrariVan
                             // Get older date out of the way
                             DateTime tomorrow = DateTime.Now.AddDays(1);
                             timer.Start = new DateTime(tomorrow.Year, tomorrow.Month, tomorrow.Day, timer.Start.Hour, timer.Start.Minute, timer.Start.Second);
-                            // A failed save aborts the rest of the pass. The batch has already
-                            // moved to the automatic step, but no monitor is started for it.
-                            if (!Configuration.Settings.WriteConfigurationSettings(out exc)) // Could not save the configuration settings. Exit!
+                            // The batch has already moved to the automatic step, so a failed save
+                            // is logged and the batch is still monitored.
+                            if (!Configuration.Settings.WriteConfigurationSettings(out exc)) // Could not save the configuration settings.
                             {
                                 Log.WriteLog(exc.Message + Environment.NewLine + exc.StackTrace);
-                                return;
                             }
                             cm.Start();
                             _changeMonitorList.Add(cm);

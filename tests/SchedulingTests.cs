@@ -129,6 +129,23 @@ namespace DrariVan.Tests
         }
 
         [Fact]
+        public void FailedSaveStillMonitorsTheMovedBatchAndGoesOn()
+        {
+            StartStandIn(NewBatch(6, "AUTOCREATE", Today), NewBatch(7, "AUTOCREATE", Today));
+            AddBatch(6, 1);
+            AddBatch(7, 1);
+
+            // Another program holds the file open for reading, so it can be read but not saved.
+            using (new FileStream(Configuration.ConfigurationFilename, FileMode.Open, FileAccess.Read, FileShare.Read))
+                Execute.Start();
+
+            Assert.Equal(AutocreateStep, StepOf(6));
+            Assert.Equal(AutocreateStep, StepOf(7));
+            List<ChangeMonitor> monitors = (List<ChangeMonitor>)Fresh.GetField(typeof(Execute), "_changeMonitorList");
+            Assert.Equal(new[] { 6, 7 }, monitors.ConvertAll(monitor => monitor.BatchId));
+        }
+
+        [Fact]
         public void ChangeMonitorMovesUpdatedBatchToInactiveStep()
         {
             StartStandIn(NewBatch(5, "AUTOCREATE", Today));
