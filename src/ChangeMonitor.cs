@@ -54,10 +54,11 @@ namespace DrariVan
             string error;
             if(!Queries.GetBatchInformation(this.BatchId, out stepId, out batchStatus, out stepStart, out lastUpdate, out error))
             {
-                // After three failed reads, the timer stops but IsDone is never set.
+                // After three failed reads, the timer stops and IsDone lets the scheduler drop it.
                 if (retry >= MAX_RETRIES)
                 {
                     _timer.Enabled = false;
+                    IsDone = true;
                     Log.WriteLog("Was not able to retrieve batch information to monitor step.  Will try " + (MAX_RETRIES - retry) + " more time" + ((MAX_RETRIES - retry) == 1 ? "" : "s") + "." + Environment.NewLine + "Batch id: " + BatchId);
                     return;
                 }

@@ -164,5 +164,20 @@ namespace DrariVan.Tests
             Assert.True(monitor.IsDone);
             Assert.Equal(InactiveStep, StepOf(5));
         }
+
+        [Fact]
+        public void ChangeMonitorGivesUpOnADeletedBatch()
+        {
+            StartStandIn(NewBatch(8, "AUTOCREATE", Today));
+            AddBatch(8, 1);
+            Execute.Start();
+            ChangeMonitor monitor = Assert.Single((List<ChangeMonitor>)Fresh.GetField(typeof(Execute), "_changeMonitorList"));
+
+            Sql("DELETE FROM PVCAP_BATCH_1 WHERE BATCHID = @p0", 8);
+            for (int poll = 0; poll < 60 && !monitor.IsDone; poll++)
+                Thread.Sleep(500);
+
+            Assert.True(monitor.IsDone);
+        }
     }
 }
