@@ -90,6 +90,11 @@ namespace DrariVan.Tests
             };
         }
 
+        private static List<ChangeMonitor> ChangeMonitors()
+        {
+            return (List<ChangeMonitor>)Fresh.GetField(typeof(Execute), "_changeMonitorList");
+        }
+
         private static Timer SavedTimer(int batchId)
         {
             Exception exc;
@@ -141,8 +146,7 @@ namespace DrariVan.Tests
 
             Assert.Equal(AutocreateStep, StepOf(6));
             Assert.Equal(AutocreateStep, StepOf(7));
-            List<ChangeMonitor> monitors = (List<ChangeMonitor>)Fresh.GetField(typeof(Execute), "_changeMonitorList");
-            Assert.Equal(new[] { 6, 7 }, monitors.ConvertAll(monitor => monitor.BatchId));
+            Assert.Equal(new[] { 6, 7 }, ChangeMonitors().ConvertAll(monitor => monitor.BatchId));
         }
 
         [Fact]
@@ -151,7 +155,7 @@ namespace DrariVan.Tests
             StartStandIn(NewBatch(5, "AUTOCREATE", Today));
             AddBatch(5, 1);
             Execute.Start();
-            ChangeMonitor monitor = Assert.Single((List<ChangeMonitor>)Fresh.GetField(typeof(Execute), "_changeMonitorList"));
+            ChangeMonitor monitor = Assert.Single(ChangeMonitors());
 
             Thread.Sleep(6000);
             Assert.False(monitor.IsDone);
@@ -171,7 +175,7 @@ namespace DrariVan.Tests
             StartStandIn(NewBatch(8, "AUTOCREATE", Today));
             AddBatch(8, 1);
             Execute.Start();
-            ChangeMonitor monitor = Assert.Single((List<ChangeMonitor>)Fresh.GetField(typeof(Execute), "_changeMonitorList"));
+            ChangeMonitor monitor = Assert.Single(ChangeMonitors());
 
             Sql("DELETE FROM PVCAP_BATCH_1 WHERE BATCHID = @p0", 8);
             for (int poll = 0; poll < 60 && !monitor.IsDone; poll++)
