@@ -155,9 +155,9 @@ namespace DrariVan
         /// </summary>
         internal static bool SetBatchToStep(int batchId, int stepId, out string error)
         {
-            string tmp1;
-            string tmp2;
-            return SetBatchToStep(batchId, stepId, out tmp1, out tmp2, out error);
+            string stepStart;
+            string lastUpdate;
+            return SetBatchToStep(batchId, stepId, out stepStart, out lastUpdate, out error);
         }
 
         /// <summary>
