@@ -92,8 +92,7 @@ namespace DrariVan
                             Log.Debug("Found timer to execute. " + timer.Start.ToString("yyyy-MM-dd HH:mm:ss"));
                             // An exception here is not caught, so it ends the whole pass,
                             // including the remaining batches.
-                            bool ownership = Queries.IsBatchOwned(batch.BatchId);
-                            if(ownership)
+                            if (Queries.IsBatchOwned(batch.BatchId))
                             {
                                 Log.WriteLog("Batch Id " + batch.BatchId + " is already owned.");
                                 continue;
