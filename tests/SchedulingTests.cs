@@ -24,12 +24,13 @@ namespace DrariVan.Tests
 
         private void StartStandIn(params Batch[] batches)
         {
-            Fresh.ConfigurationFolder();
+            string folder = Fresh.ConfigurationFolder();
+            Directory.CreateDirectory(folder);
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            string database = Path.Combine(Path.GetTempPath(), "BatchTimer.Tests", Guid.NewGuid().ToString("N") + ".db");
+            string database = Path.Combine(folder, "capture.db");
             new Thread(() => SqlServerStandIn.Program.Main(new[] { port.ToString(), database })) { IsBackground = true }.Start();
             _connectionString = "Data Source=127.0.0.1," + port + ";User ID=sa;Password=none";
             for (int attempt = 0; ; attempt++)
